@@ -1,5 +1,3 @@
-using CrossScreen.Core.Models;
-
 namespace CrossScreen.Transport.Pairing;
 
 /// <summary>

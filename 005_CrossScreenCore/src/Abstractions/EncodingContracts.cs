@@ -33,3 +33,9 @@ public sealed record EncoderMetricsSnapshot(
     double EncodeFps,
     double AverageEncodeTimeMs,
     double ActualBitrateBps);
+
+/// <summary>
+/// One H.264 NAL unit: Data holds its bytes without the start code, NalType the low five bits of
+/// its header byte.
+/// </summary>
+public sealed record EncodedNalUnit(byte NalType, byte[] Data);

@@ -3,9 +3,8 @@ using System.Text.Json.Serialization;
 
 namespace CrossScreen.Core.Protocol;
 
-public static class ProtocolConstants
+public static partial class ProtocolConstants
 {
-    public const int ProtocolVersion = 1;
     /// <summary>
     /// The four ASCII bytes "CSC1" read as a big-endian integer.
     /// </summary>
@@ -18,11 +17,11 @@ public static class ProtocolConstants
     public const int MinMessagePayload = 2;
 }
 
-public sealed record ProtocolResult<T>(bool IsSuccess, T? Value, string ErrorCode, string? ErrorDetail)
+public sealed record ProtocolResult<T>(bool IsSuccess, T? Value, ProtocolErrorCode ErrorCode, string? ErrorDetail)
 {
     /// <summary>
-    /// Success carries an empty error code, so callers should test IsSuccess rather than the code.
+    /// Success carries ProtocolErrorCode.None, so callers should test IsSuccess rather than the code.
     /// </summary>
-    public static ProtocolResult<T> Ok(T value) => new(true, value, string.Empty, null);
-    public static ProtocolResult<T> Fail(string errorCode, string? errorDetail = null) => new(false, default, errorCode, errorDetail);
+    public static ProtocolResult<T> Ok(T value) => new(true, value, ProtocolErrorCode.None, null);
+    public static ProtocolResult<T> Fail(ProtocolErrorCode errorCode, string? errorDetail = null) => new(false, default, errorCode, errorDetail);
 }

@@ -1,7 +1,7 @@
 namespace CrossScreen.Core.Protocol;
 
 /// <summary>All wire constants from CROSSSCREEN_PROTOCOL_V1.md.</summary>
-public static class ProtocolConstants
+public static partial class ProtocolConstants
 {
     public const int ProtocolVersion = 1;
 

@@ -25,12 +25,13 @@ public sealed record RemoteControlEvent(
     /// yields false, so a newly added input type is let through until it is listed here.
     /// </summary>
     public bool RequiresControlPermission => EventType is
-        RemoteControlEventType.MouseMove or
-        RemoteControlEventType.MouseDown or
-        RemoteControlEventType.MouseUp or
-        RemoteControlEventType.Click or
-        RemoteControlEventType.DoubleClick or
-        RemoteControlEventType.Scroll or
-        RemoteControlEventType.KeyDown or
-        RemoteControlEventType.KeyUp;
+        RemoteControlEventType.MOUSE_MOVE or
+        RemoteControlEventType.MOUSE_BUTTON_DOWN or
+        RemoteControlEventType.MOUSE_BUTTON_UP or
+        RemoteControlEventType.MOUSE_SCROLL or
+        RemoteControlEventType.KEY_DOWN or
+        RemoteControlEventType.KEY_UP or
+        RemoteControlEventType.KEY_COMBINATION or
+        RemoteControlEventType.TEXT_INPUT or
+        RemoteControlEventType.RELEASE_ALL_INPUTS;
 }

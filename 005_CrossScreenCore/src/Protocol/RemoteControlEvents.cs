@@ -17,7 +17,10 @@ public enum RemoteControlEventType
     SESSION_START,
     SESSION_STOP,
     PING,
-    PONG
+    PONG,
+    REQUEST_CONTROL,
+    DISABLE_REMOTE_CONTROL,
+    KEEP_ALIVE
 }
 
 public enum RemoteMouseButton
