@@ -237,14 +237,14 @@ public sealed partial class ControlServer : IAsyncDisposable
         catch (SocketException ex) when (ex.SocketErrorCode == SocketError.AddressAlreadyInUse)
         {
             throw new TransportStartException(
-                ProtocolErrorCode.PortUnavailable,
+                ProtocolErrorCode.PORT_CONFLICT,
                 $"TCP control port {_options.Port} is already in use. Choose another port or close the conflicting app.",
                 ex);
         }
         catch (SocketException ex) when (ex.SocketErrorCode == SocketError.AccessDenied)
         {
             throw new TransportStartException(
-                ProtocolErrorCode.PortUnavailable,
+                ProtocolErrorCode.PORT_CONFLICT,
                 $"Access denied binding TCP control port {_options.Port}. Check Windows Firewall permissions.",
                 ex);
         }
@@ -394,12 +394,12 @@ public sealed partial class ControlServer : IAsyncDisposable
                 {
                     // ── Phase 1: mandatory Hello from Android client ──
                     var clientHello = (await frames.ReadEnvelopeAsync(_options.HandshakeTimeout, serverCt))
-                        ?? throw new ControlProtocolException(ProtocolErrorCode.MalformedFrame, "Client closed before Hello.");
+                        ?? throw new ControlProtocolException(ProtocolErrorCode.MALFORMED_MESSAGE, "Client closed before Hello.");
 
                     if (clientHello.MessageType != "Hello")
                     {
                         throw new ControlProtocolException(
-                            ProtocolErrorCode.ProtocolVersion,
+                            ProtocolErrorCode.INVALID_STATE,
                             $"Expected Hello, got {clientHello.MessageType}.");
                     }
 
@@ -417,21 +417,21 @@ public sealed partial class ControlServer : IAsyncDisposable
 
                     // ── Phase 2: Pairing request (new or resume) ──
                     var pairReq = (await frames.ReadEnvelopeAsync(_options.HandshakeTimeout, serverCt))
-                        ?? throw new ControlProtocolException(ProtocolErrorCode.MalformedFrame, "Client closed before PairingRequest.");
+                        ?? throw new ControlProtocolException(ProtocolErrorCode.MALFORMED_MESSAGE, "Client closed before PairingRequest.");
 
                     // A client that skips pairing and asks to stream gets a fatal PairingRejected
                     // rather than the generic wrong-message error, so it can tell pairing is
                     // required.
                     if (pairReq.MessageType == "StartStream")
                     {
-                        await SendErrorAsync(frames, "", ProtocolErrorCode.PairingRejected,
+                        await SendErrorAsync(frames, "", ProtocolErrorCode.PAIRING_FAILED,
                             "Pairing is required before streaming.", fatal: true, serverCt);
                         return;
                     }
 
                     if (pairReq.MessageType != "PairingRequest")
                     {
-                        await SendErrorAsync(frames, "", ProtocolErrorCode.PairingRejected,
+                        await SendErrorAsync(frames, "", ProtocolErrorCode.PAIRING_FAILED,
                             $"Expected PairingRequest, got {pairReq.MessageType}.", fatal: true, serverCt);
                         return;
                     }
@@ -444,7 +444,7 @@ public sealed partial class ControlServer : IAsyncDisposable
                     // refused before any store lookup or pairing work takes place.
                     if (string.IsNullOrWhiteSpace(clientDeviceId) || clientDeviceId.Length > 64)
                     {
-                        await SendRejectedAsync(frames, ProtocolErrorCode.MalformedFrame, "Invalid client deviceId.", serverCt);
+                        await SendRejectedAsync(frames, ProtocolErrorCode.MALFORMED_MESSAGE, "Invalid client deviceId.", serverCt);
                         return;
                     }
 
@@ -460,7 +460,7 @@ public sealed partial class ControlServer : IAsyncDisposable
                     }
                     else
                     {
-                        await SendRejectedAsync(frames, ProtocolErrorCode.MalformedFrame,
+                        await SendRejectedAsync(frames, ProtocolErrorCode.MALFORMED_MESSAGE,
                             "Unsupported pairing mode.", serverCt);
                         return;
                     }
@@ -572,7 +572,7 @@ public sealed partial class ControlServer : IAsyncDisposable
         // connection-level limiter, and a blocked resume is rejected without checking the token.
         if (!_coordinator.IsResumeAllowed(remote.Address))
         {
-            await SendRejectedAsync(frames, ProtocolErrorCode.PairingRejected,
+            await SendRejectedAsync(frames, ProtocolErrorCode.PAIRING_FAILED,
                 "Too many failed pairing attempts. Try again later.", ct);
             return null;
         }
@@ -585,7 +585,7 @@ public sealed partial class ControlServer : IAsyncDisposable
         if (stored is null || string.IsNullOrEmpty(providedTokenHex))
         {
             _coordinator.RecordResumeFailure(remote.Address);
-            await SendRejectedAsync(frames, ProtocolErrorCode.PairingRejected,
+            await SendRejectedAsync(frames, ProtocolErrorCode.PAIRING_FAILED,
                 "Unknown device or invalid pairing token.", ct);
             return null;
         }
@@ -596,7 +596,7 @@ public sealed partial class ControlServer : IAsyncDisposable
             || !PairingCrypto.VerifyToken(providedTokenHex, storedHash))
         {
             _coordinator.RecordResumeFailure(remote.Address);
-            await SendRejectedAsync(frames, ProtocolErrorCode.PairingRejected,
+            await SendRejectedAsync(frames, ProtocolErrorCode.PAIRING_FAILED,
                 "Unknown device or invalid pairing token.", ct);
             return null;
         }
@@ -633,14 +633,14 @@ public sealed partial class ControlServer : IAsyncDisposable
         if (env is null) return false;
         if (env.MessageType != "PairingConfirm")
         {
-            throw new ControlProtocolException(ProtocolErrorCode.ProtocolVersion,
+            throw new ControlProtocolException(ProtocolErrorCode.INVALID_STATE,
                 $"Expected PairingConfirm, got {env.MessageType}.");
         }
 
         var echoedId = GetString(env.Payload, "pairingId");
         if (echoedId != expectedPairingId)
         {
-            throw new ControlProtocolException(ProtocolErrorCode.PairingMismatch, "Mismatched pairingId in PairingConfirm.");
+            throw new ControlProtocolException(ProtocolErrorCode.PAIRING_FAILED, "Mismatched pairingId in PairingConfirm.");
         }
 
         // Only a JSON true counts as acceptance. A missing property, false or the string "true"
@@ -678,7 +678,7 @@ public sealed partial class ControlServer : IAsyncDisposable
                 // mismatch gets a non-fatal error and the session stays open.
                 if (!string.Equals(env.SessionId, session.SessionId, StringComparison.Ordinal))
                 {
-                    await SendErrorAsync(frames, session.SessionId, ProtocolErrorCode.PairingRejected,
+                    await SendErrorAsync(frames, session.SessionId, ProtocolErrorCode.PAIRING_FAILED,
                         "Mismatched sessionId for RemoteControl.", fatal: false, ct);
                     continue;
                 }
@@ -686,7 +686,7 @@ public sealed partial class ControlServer : IAsyncDisposable
                 var parsed = RemoteControlProtocol.ParseAndValidate(env.Payload);
                 if (!parsed.IsSuccess || parsed.Value is null)
                 {
-                    await SendErrorAsync(frames, session.SessionId, ProtocolErrorCode.MalformedFrame,
+                    await SendErrorAsync(frames, session.SessionId, ProtocolErrorCode.MALFORMED_MESSAGE,
                         parsed.ErrorDetail ?? "Invalid RemoteControl payload.", fatal: false, ct);
                     continue;
                 }
@@ -749,7 +749,7 @@ public sealed partial class ControlServer : IAsyncDisposable
 
                     if (!granted)
                     {
-                        await SendErrorAsync(frames, session.SessionId, ProtocolErrorCode.PairingRejected,
+                        await SendErrorAsync(frames, session.SessionId, ProtocolErrorCode.PAIRING_FAILED,
                             "Remote control is not authorized.", fatal: false, ct);
                         continue;
                     }
@@ -767,7 +767,7 @@ public sealed partial class ControlServer : IAsyncDisposable
             }
             else if (env.MessageType is "PairingRequest" or "PairingResponse" or "PairingConfirm")
             {
-                await SendErrorAsync(frames, session.SessionId, ProtocolErrorCode.ProtocolVersion,
+                await SendErrorAsync(frames, session.SessionId, ProtocolErrorCode.INVALID_STATE,
                     "Session is already authenticated.", fatal: true, ct);
                 return;
             }

@@ -11,6 +11,8 @@ public sealed class PairingCoordinator
     private readonly Dictionary<IPAddress, Queue<DateTimeOffset>> _resumeFailures = new();
     private string? _activePairingId;
 
+    public PairingCoordinator(TimeProvider? time = null) => _time = time ?? TimeProvider.System;
+
     // Spec §6.4: max 3 RESUME failures per source address per 60 s.
     public int MaxResumeFailures { get; init; } = 3;
     public TimeSpan ResumeFailureWindow { get; init; } = TimeSpan.FromSeconds(60);
