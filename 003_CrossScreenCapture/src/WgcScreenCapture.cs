@@ -9,6 +9,7 @@ using Windows.Graphics.Capture;
 using Windows.Graphics.DirectX;
 using Windows.Graphics.DirectX.Direct3D11;
 using Windows.Foundation; // For TypedEventHandler
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace CrossScreen.Capture;
 
@@ -81,9 +82,9 @@ public sealed partial class WgcScreenCapture : IScreenCapture, IAsyncDisposable
                 TotalFrames: _totalFrames,
                 DroppedFrames: _droppedFrames,
                 CaptureFps: _recentFrameTimestamps.Count,
-                CaptureFrameAgeMs: Math.Round(_avgFrameAgeMs, 2),
-                Width: _lastSize.Width,
-                Height: _lastSize.Height,
+                AverageFrameAgeMs: Math.Round(_avgFrameAgeMs, 2),
+                CurrentWidth: _lastSize.Width,
+                CurrentHeight: _lastSize.Height,
                 AdapterName: _adapterName,
                 IsHardwareDevice: _isHardwareDevice);
         }
@@ -260,12 +261,12 @@ public sealed partial class WgcScreenCapture : IScreenCapture, IAsyncDisposable
             }
 
             var metadata = new CaptureFrameMetadata(
-                SequenceNumber: sequenceNumber,
+                FrameIndex: sequenceNumber,
                 Width: contentSize.Width,
                 Height: contentSize.Height,
-                DriverUtcOrMonotonicTicksAtCoalesce: enqueueTick,
-                PresentationHostSystemRelativeTime: frame.SystemRelativeTime,
-                CoalesceToPresentMs: copyMs);
+                CaptureTimestampTicks: enqueueTick,
+                SystemRelativeTime: frame.SystemRelativeTime,
+                FrameAgeMs: copyMs);
 
             // Primary path: hand the GPU texture to subscribers without copying.
             GpuFrameArrived?.Invoke(gpuTexture, metadata);
