@@ -161,6 +161,32 @@ public sealed class ControlServerTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Pairing_expires_or_is_declined_by_the_phone()
+    {
+        var outcomes = new List<PairingOutcome>();
+        _coordinator.PairingFinished += (_, outcome) => { lock (outcomes) outcomes.Add(outcome); };
+        await using var quick = new ControlServer(_identity, _store, _coordinator,
+            new ControlServerOptions { BindAddress = IPAddress.Loopback, Port = 0, PairingTimeout = TimeSpan.FromMilliseconds(300) });
+        quick.Start();
+
+        await using (var client = await TestClient.ConnectAsync(quick.BoundPort))
+        {
+            await client.RequestNewPairingAsync("phone-1", RandomNumberGenerator.GetBytes(32));
+            Assert.Equal("PAIRING_EXPIRED", (await client.ReadAsync("SessionRejected")).Payload.GetProperty("code").GetString());
+        }
+
+        await using (var client = await TestClient.ConnectAsync(_server.BoundPort))
+        {
+            var challenge = await client.RequestNewPairingAsync("phone-2", RandomNumberGenerator.GetBytes(32));
+            await client.SendAsync("PairingConfirm", new { pairingId = challenge.Payload.GetProperty("pairingId").GetString(), accepted = false });
+            await client.ReadAsync("SessionRejected");
+        }
+
+        Assert.Equal([PairingOutcome.Expired, PairingOutcome.RejectedByReceiver], outcomes);
+        Assert.Empty(_store.GetAll());
+    }
+
+    [Fact]
     public async Task Resume_takes_the_stored_token_and_is_refused_after_three_failures()
     {
         var (paired, token) = await PairAsync();
@@ -243,6 +269,35 @@ public sealed class ControlServerTests : IAsyncLifetime
 
         await _server.SendStopStreamAsync();
         await client.ReadAsync("StopStream");
+    }
+}
+
+public class ControlFrameStreamTests
+{
+    [Fact]
+    public async Task Frames_are_read_back_and_bad_or_cut_frames_refused()
+    {
+        var buffer = new MemoryStream();
+        var writer = new ControlFrameStream(buffer);
+        await writer.WriteEnvelopeAsync("Heartbeat", "s1", new { nonce = 5 }, CancellationToken.None);
+        await writer.WriteEnvelopeAsync("StopStream", "s1", new { }, CancellationToken.None);
+        buffer.Position = 0;
+        var reader = new ControlFrameStream(buffer);
+        var first = (await reader.ReadEnvelopeAsync(TimeSpan.FromSeconds(5), CancellationToken.None))!;
+        var second = (await reader.ReadEnvelopeAsync(TimeSpan.FromSeconds(5), CancellationToken.None))!;
+        Assert.Equal(("Heartbeat", 5), (first.MessageType, first.Payload.GetProperty("nonce").GetInt32()));
+        Assert.Equal(1, second.Sequence - first.Sequence);
+        Assert.Null(await reader.ReadEnvelopeAsync(TimeSpan.FromSeconds(5), CancellationToken.None));
+
+        var huge = new byte[8];
+        BinaryPrimitives.WriteUInt32BigEndian(huge, ProtocolConstants.Magic);
+        BinaryPrimitives.WriteUInt32BigEndian(huge.AsSpan(4), uint.MaxValue);
+        var refused = await Assert.ThrowsAsync<CrossScreen.Transport.ControlProtocolException>(() =>
+            new ControlFrameStream(new MemoryStream(huge)).ReadEnvelopeAsync(TimeSpan.FromSeconds(5), CancellationToken.None));
+        Assert.Equal(ProtocolErrorCode.MESSAGE_TOO_LARGE, refused.Code);
+
+        await Assert.ThrowsAsync<EndOfStreamException>(() =>
+            new ControlFrameStream(new MemoryStream(huge[..5])).ReadEnvelopeAsync(TimeSpan.FromSeconds(5), CancellationToken.None));
     }
 }
 
