@@ -21,9 +21,10 @@ public sealed class D3D11VideoColorConverter : IDisposable
 
     public D3D11VideoColorConverter(ID3D11Device device)
     {
-        _device = device;
-        _context = device.ImmediateContext;
-        _videoDevice = device.QueryInterface<ID3D11VideoDevice>();
+        // Its own reference: the caller's device wrapper (and the context it caches) may be disposed first.
+        _device = device.QueryInterface<ID3D11Device>();
+        _context = _device.ImmediateContext;
+        _videoDevice = _device.QueryInterface<ID3D11VideoDevice>();
         _videoContext = _context.QueryInterface<ID3D11VideoContext1>();
     }
 
@@ -125,6 +126,7 @@ public sealed class D3D11VideoColorConverter : IDisposable
         _enumerator?.Dispose();
         _videoContext.Dispose();
         _videoDevice.Dispose();
-        _context.Dispose();
+        // Disposes the immediate context that this reference cached.
+        _device.Dispose();
     }
 }

@@ -330,7 +330,7 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
                         manager.ResetDevice(_d3dDevice);
                         try
                         {
-                            mft.ProcessMessage(TMessageType.SetD3DManager,
+                            mft.ProcessMessage(TMessageType.MessageSetD3DManager,
                                 (nuint)manager.NativePointer);
                             usedGpuSurfacePath = true;
                         }
@@ -350,8 +350,8 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
                     ConfigureLowLatencyCodecApi(mft);
                     // Begin-streaming and start-of-stream are sent before the worker starts so the
                     // first ProcessInput is accepted.
-                    mft.ProcessMessage(TMessageType.NotifyBeginStreaming, unchecked(0));
-                    mft.ProcessMessage(TMessageType.NotifyStartOfStream, unchecked(0));
+                    mft.ProcessMessage(TMessageType.MessageNotifyBeginStreaming, unchecked(0));
+                    mft.ProcessMessage(TMessageType.MessageNotifyStartOfStream, unchecked(0));
 
                     _mft = mft;
                     _dxgiManager = manager;
@@ -790,7 +790,7 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
         {
             // End-of-stream and drain are best effort, because the MFT may already be in a state
             // where it rejects them.
-            _mft?.ProcessMessage(TMessageType.NotifyEndOfStream, unchecked(0));
+            _mft?.ProcessMessage(TMessageType.MessageNotifyEndOfStream, unchecked(0));
         }
         catch
         {
@@ -799,7 +799,7 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
 
         try
         {
-            _mft?.ProcessMessage(TMessageType.CommandDrain, unchecked(0));
+            _mft?.ProcessMessage(TMessageType.MessageCommandDrain, unchecked(0));
         }
         catch
         {
@@ -873,12 +873,12 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
     private const int MfETransformNeedMoreInput = unchecked((int)0xC00D6D72);
 
     private static readonly Guid CodecApiLowLatencyMode = new("9C27891A-ED7A-40E1-88E8-B22727A024EE");
-    private static readonly Guid CodecApiRateControlMode = new("1C0608E9-370C-4710-8A58-CB6181C80241");
-    private static readonly Guid CodecApiMeanBitRate = new("F7222374-2144-4815-B550-DDE7F8EC5F2F");
+    private static readonly Guid CodecApiRateControlMode = new("1C0608E9-370C-4710-8A58-CB6181C42423");
+    private static readonly Guid CodecApiMeanBitRate = new("F7222374-2144-4815-B550-A37F8E12EE52");
     private static readonly Guid CodecApiGopSize = new("95F31B26-95A4-41AA-9303-246A7FC6EEF1");
-    private static readonly Guid CodecApiDefaultBPictureCount = new("8D390FF1-DC5C-4200-B57F-6371ED86B5FA");
+    private static readonly Guid CodecApiDefaultBPictureCount = new("8D390AAC-DC5C-4200-B57F-814D04BABAB2");
     private static readonly Guid CodecApiVideoForceKeyFrame = new("398C1B98-8353-475A-9EF2-8F265D260345");
-    private static readonly Guid CodecApiQualityVsSpeed = new("98332DF8-03CD-476B-89FA-3F9E442D1F11");
+    private static readonly Guid CodecApiQualityVsSpeed = new("98332DF8-03CD-476B-89FA-3F9E442DEC9F");
     private static readonly Guid CodecApiH264CabacEnable = new("EE6CAD62-D305-4248-A50E-E1B255F7CAF8");
     private static readonly Guid MftTransformAsyncGuid = new("F81A699A-649A-497D-8C73-29F8FED6AD7A");
     private static readonly Guid MftTransformAsyncUnlockGuid = new("E5666D6B-3422-4EB6-A421-DA7DB1F8E207");

@@ -14,13 +14,11 @@ internal static class NoMediaFoundation
 
 public enum TMessageType
 {
-    CommandFlush = 0,
-    CommandDrain = 1,
-    SetD3DManager = 2,
-    NotifyBeginStreaming = 0x10000000,
-    NotifyEndStreaming = 0x10000001,
-    NotifyEndOfStream = 0x10000002,
-    NotifyStartOfStream = 0x10000003,
+    MessageCommandDrain = 1,
+    MessageSetD3DManager = 2,
+    MessageNotifyBeginStreaming = 0x10000000,
+    MessageNotifyEndOfStream = 0x10000002,
+    MessageNotifyStartOfStream = 0x10000003,
 }
 
 public enum MediaEventTypes
