@@ -36,6 +36,8 @@ public partial class App : Application
             _activateEvent.Dispose();
             _instanceMutex.Dispose();
             
+            // Shutdown only queues the exit; without a StartupUri WPF creates no MainWindow.
+            StartupUri = null;
             Shutdown(0);
             return;
         }

@@ -84,11 +84,12 @@ public partial class MainWindow
         };
         sender.ReceiverReportReceived += report => UpdateBitrate(encoder, bitrate.OnReceiverReport(report.FractionLost));
         sender.Start(session.RemoteEndPoint.Address, CrossScreenDefaults.MediaRtpUdpPort, CrossScreenDefaults.FeedbackRtcpUdpPort);
-        encoder.AccessUnitEncoded += sender.SendAccessUnit;
-        capture.GpuFrameArrived += (texture, metadata) => encoder.TryEnqueueBgraFrame(texture, metadata.SystemRelativeTime.Ticks);
 
+        // The receiver binds its RTP port on StartStream, so frames reach the encoder only after it.
         await _controlServer.SendStreamConfigAndStartAsync(config.Width, config.Height, config.TargetFps, config.ClampedBitrateBps,
             sender.Ssrc, CrossScreenDefaults.MediaRtpUdpPort, CrossScreenDefaults.FeedbackRtcpUdpPort);
+        encoder.AccessUnitEncoded += sender.SendAccessUnit;
+        capture.GpuFrameArrived += (texture, metadata) => encoder.TryEnqueueBgraFrame(texture, metadata.SystemRelativeTime.Ticks);
         StopButton.IsEnabled = true;
         SetText(StreamStateText, () => AppLocalization.Format("StreamingFormat", monitor.DisplayName, session.ClientDeviceName));
         _metricsTimer.Start();
