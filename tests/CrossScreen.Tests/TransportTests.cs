@@ -228,6 +228,7 @@ public sealed class ControlServerTests : IAsyncLifetime
         var requested = Raised<AuthenticatedSessionInfo>(h => _server.RemoteControlRequested += h);
         var received = Raised<RemoteControlEvent>(h => _server.RemoteControlEventReceived += (_, e) => h(e));
         var revoked = Raised<string>(h => _server.RemoteControlRevoked += h);
+        var (older, _) = await PairAsync("phone-0");
         var (client, _) = await PairAsync();
         await using var _c = client;
         object move = new { eventType = "MOUSE_MOVE", x = 0.5, y = 0.25 };
@@ -244,6 +245,12 @@ public sealed class ControlServerTests : IAsyncLifetime
         Assert.Equal(("GRANTED", 2560), (granted.GetProperty("state").GetString(), granted.GetProperty("monitorWidth").GetInt32()));
         await client.SendAsync("RemoteControl", move);
         Assert.Equal((0.5, 0.25), ((await received).X, (await received).Y));
+
+        // The superseded connection closing leaves the newer session's grant alone.
+        var olderClosed = Raised<AuthenticatedSessionInfo>(h => _server.SessionDisconnected += (s, _) => h(s));
+        await older.DisposeAsync();
+        Assert.Equal(older.SessionId, (await olderClosed).SessionId);
+        Assert.True(_server.IsRemoteControlGranted);
 
         await _server.DenyOrRevokeRemoteControlAsync("REVOKED", "by user");
         Assert.Equal("REVOKED", (await client.ReadAsync("RemoteControlStatus")).Payload.GetProperty("state").GetString());
@@ -372,6 +379,32 @@ public class MediaAndSecurityTests
         Assert.True(limiter.RecordFailure(IPAddress.Parse("::ffff:127.0.0.1"), t0));
         Assert.True(limiter.IsBlocked(ip, t0.AddSeconds(29)));
         Assert.False(limiter.IsBlocked(ip, t0.AddSeconds(30)));
+    }
+
+    [Fact]
+    public async Task A_device_paired_while_another_is_being_saved_stays_saved()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("crossscreen-store-").FullName, "paired.json");
+        var store = (InMemoryPairedDeviceStore)FilePairedDeviceStore.Open(path);
+        var save = store.Persist!;
+        var firstSaving = new ManualResetEventSlim();
+        var releaseFirst = new ManualResetEventSlim();
+        store.Persist = snapshot =>
+        {
+            if (snapshot.Count == 1) { firstSaving.Set(); releaseFirst.Wait(); }
+            save(snapshot);
+        };
+        PairedDevice Device(string id) => new(id, "Pixel", new string('0', 64), DateTimeOffset.UtcNow, DateTimeOffset.UtcNow);
+
+        var first = Task.Run(() => store.Upsert(Device("phone-1")));
+        firstSaving.Wait(TimeSpan.FromSeconds(5));
+        var second = Task.Run(() => store.Upsert(Device("phone-2")));
+        await Task.WhenAny(second, Task.Delay(200));
+        releaseFirst.Set();
+        await Task.WhenAll(first, second);
+
+        Assert.Equal(2, FilePairedDeviceStore.Open(path).GetAll().Count);
+        Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
 
     private sealed class XorProtector : ISecretProtector

@@ -335,7 +335,8 @@ public sealed partial class ControlServer : IAsyncDisposable
 
             // Each client is handled on its own task and is not awaited, so one slow handshake
             // never stalls accept. StopAsync waits only for the accept loop, not for these tasks.
-            _ = Task.Run(() => HandleClientAsync(client, ct), ct);
+            // The task takes no token, so it always runs and its using block disposes the client.
+            _ = Task.Run(() => HandleClientAsync(client, ct));
         }
     }
 
@@ -524,23 +525,23 @@ public sealed partial class ControlServer : IAsyncDisposable
                 finally
                 {
                     // Shared state is cleared only if this connection still owns the active
-                    // session, so a closing old connection cannot wipe out a newer one. wasGranted
-                    // is read regardless, so revocation fires even then.
+                    // session, so a closing old connection cannot wipe out a newer one or revoke
+                    // the newer one's grant.
                     if (authedSession is not null)
                     {
-                        bool wasGranted;
+                        bool wasGranted = false;
                         using (_sessionLock.EnterScope())
                         {
-                            wasGranted = _remoteControlGranted;
                             if (_activeSession?.SessionId == authedSession.SessionId)
                             {
+                                wasGranted = _remoteControlGranted;
                                 _activeSession = null;
                                 _activeFrames = null;
                                 _remoteControlGranted = false;
                             }
                         }
                         // Events are raised after the lock is released. RemoteControlRevoked fires
-                        // only if control was granted at that moment, and SessionDisconnected
+                        // only if this session held control at that moment, and SessionDisconnected
                         // always fires for an authenticated session.
                         if (wasGranted) RemoteControlRevoked?.Invoke(disconnectReason);
                         SessionDisconnected?.Invoke(authedSession, disconnectReason);

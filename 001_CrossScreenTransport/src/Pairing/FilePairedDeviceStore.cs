@@ -26,8 +26,7 @@ public static class FilePairedDeviceStore
         }
 
         var fileLock = new System.Threading.Lock();
-        // The store calls Persist outside its own lock, so fileLock keeps concurrent saves from
-        // interleaving.
+        // The store calls Persist under its own lock; fileLock also keeps saves from interleaving.
         store.Persist = snapshot =>
         {
             using var scope = fileLock.EnterScope();

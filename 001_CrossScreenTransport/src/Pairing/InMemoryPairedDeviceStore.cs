@@ -19,21 +19,18 @@ public sealed class InMemoryPairedDeviceStore : IPairedDeviceStore
 
     public void Upsert(PairedDevice device)
     {
-        List<PairedDevice> snapshot;
-        // The snapshot is taken under the lock. Saving and Changed handlers then run without
-        // holding it.
-        using (var scope = _gate.EnterScope()) { _devices[device.DeviceId] = device; snapshot = _devices.Values.ToList(); }
-        Persist?.Invoke(snapshot);
+        // The snapshot is taken and saved under the lock, so saves land in the order of the changes.
+        // Changed handlers then run without holding it.
+        using (var scope = _gate.EnterScope()) { _devices[device.DeviceId] = device; Persist?.Invoke(_devices.Values.ToList()); }
         Changed?.Invoke();
     }
 
     public bool Remove(string deviceId)
     {
         bool removed;
-        List<PairedDevice> snapshot;
-        using (var scope = _gate.EnterScope()) { removed = _devices.Remove(deviceId); snapshot = _devices.Values.ToList(); }
         // Removing an unknown id neither saves nor raises Changed.
-        if (removed) { Persist?.Invoke(snapshot); Changed?.Invoke(); }
+        using (var scope = _gate.EnterScope()) { removed = _devices.Remove(deviceId); if (removed) Persist?.Invoke(_devices.Values.ToList()); }
+        if (removed) Changed?.Invoke();
         return removed;
     }
 
