@@ -104,7 +104,18 @@ public sealed class RtpH264UdpSender : IAsyncDisposable
         var rtcp = new UdpClient(AddressFamily.InterNetwork);
         // ReuseAddress lets the RTCP port be bound again right after a previous session closed it.
         rtcp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-        rtcp.Client.Bind(new IPEndPoint(IPAddress.Any, localRtcpPort));
+        try
+        {
+            rtcp.Client.Bind(new IPEndPoint(IPAddress.Any, localRtcpPort));
+        }
+        catch
+        {
+            // A port that cannot be bound leaves no socket of this session open.
+            rtcp.Dispose();
+            _rtpSocket.Dispose();
+            _rtpSocket = null;
+            throw;
+        }
         _rtcpSocket = rtcp;
         // Read back from the socket so that passing port 0 reports the port the OS actually
         // assigned.
@@ -125,7 +136,10 @@ public sealed class RtpH264UdpSender : IAsyncDisposable
     /// </summary>
     public void SendAccessUnit(EncodedAccessUnit accessUnit)
     {
-        if (!IsRunning || _rtpSocket is null || _remoteRtpEndPoint is null)
+        // The socket and endpoint are read once, since StopAsync may null them from another thread.
+        var socket = _rtpSocket;
+        var remote = _remoteRtpEndPoint;
+        if (!IsRunning || socket is null || remote is null)
         {
             return;
         }
@@ -169,7 +183,7 @@ public sealed class RtpH264UdpSender : IAsyncDisposable
                 var protectedDatagram = _protector.ProtectRtp(raw);
                 try
                 {
-                    _rtpSocket.Send(protectedDatagram, protectedDatagram.Length, _remoteRtpEndPoint);
+                    socket.Send(protectedDatagram, protectedDatagram.Length, remote);
                     Interlocked.Increment(ref _packetsSent);
                     // Byte count is the protected datagram length, including any protection
                     // overhead.
@@ -179,6 +193,11 @@ public sealed class RtpH264UdpSender : IAsyncDisposable
                 {
                     // Likely transient (send buffer momentarily full under bursts). Dropping one datagram is
                     // tolerated by the RTP/FU reassembly + the receiver's keyframe-request recovery.
+                }
+                catch (ObjectDisposedException)
+                {
+                    // StopAsync closed the socket while this access unit was being sent.
+                    return;
                 }
             }
         }
