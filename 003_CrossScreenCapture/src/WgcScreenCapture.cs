@@ -21,6 +21,9 @@ public sealed partial class WgcScreenCapture : IScreenCapture, IAsyncDisposable
 {
     private const int BoundedFramePoolBuffers = 2;
     private readonly System.Threading.Lock _stateLock = new();
+    // Held while a frame is handled and while the device objects are released, so that neither
+    // runs under the other.
+    private readonly System.Threading.Lock _frameLock = new();
     private readonly Queue<long> _recentFrameTimestamps = new();
     private ID3D11Device? _d3dDevice;
     private ID3D11DeviceContext? _d3dContext;
@@ -192,6 +195,7 @@ public sealed partial class WgcScreenCapture : IScreenCapture, IAsyncDisposable
 
         try
         {
+            using var frameScope = _frameLock.EnterScope();
             // Cleanup may have run between event dispatch and this point; frames arriving after a
             // stop are ignored.
             if (!IsCapturing) return;
@@ -428,20 +432,26 @@ public sealed partial class WgcScreenCapture : IScreenCapture, IAsyncDisposable
         // alive.
         try { _session?.Dispose(); } catch { }
         try { _framePool?.Dispose(); } catch { }
-        try { _previewStagingTexture?.Dispose(); } catch { }
-        try { _d3dContext?.Dispose(); } catch { }
-        try { _d3dDevice?.Dispose(); } catch { }
+        // The device objects are released only between frames, so a frame handler on another
+        // thread never uses them freed.
+        using (_frameLock.EnterScope())
+        {
+            try { _previewStagingTexture?.Dispose(); } catch { }
+            try { _d3dContext?.Dispose(); } catch { }
+            try { _d3dDevice?.Dispose(); } catch { }
+            try { _winRtDevice?.Dispose(); } catch { }
 
-        _session = null;
-        _framePool = null;
-        _captureItem = null;
-        _winRtDevice = null;
-        _previewStagingTexture = null;
-        _previewStagingWidth = 0;
-        _previewStagingHeight = 0;
-        _d3dContext = null;
-        _d3dDevice = null;
-        CurrentTarget = null;
+            _session = null;
+            _framePool = null;
+            _captureItem = null;
+            _winRtDevice = null;
+            _previewStagingTexture = null;
+            _previewStagingWidth = 0;
+            _previewStagingHeight = 0;
+            _d3dContext = null;
+            _d3dDevice = null;
+            CurrentTarget = null;
+        }
 
         if (wasCapturing && reason is not null)
         {
