@@ -111,15 +111,16 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
         }
     }
 
-    public Task InitializeAsync(H264EncoderConfig config, ID3D11Device d3dDevice, CancellationToken ct = default)
+    public async Task InitializeAsync(H264EncoderConfig config, ID3D11Device d3dDevice, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(config);
         ArgumentNullException.ThrowIfNull(d3dDevice);
 
         ct.ThrowIfCancellationRequested();
 
-        // Initialization may be repeated, so any earlier MFT, converter and device references are
-        // released first.
+        // Initialization may be repeated, so any earlier worker, MFT, converter and device
+        // references are released first.
+        await StopWorkerAsync();
         StopAndReleaseMft();
         // Each instance holds at most one Media Foundation startup reference, released in
         // DisposeAsync.
@@ -182,8 +183,6 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
             token,
             TaskCreationOptions.LongRunning,
             TaskScheduler.Default);
-
-        return Task.CompletedTask;
     }
 
     public async Task ReconfigureAsync(H264EncoderConfig newConfig, ID3D11Device d3dDevice, CancellationToken ct = default)
@@ -299,7 +298,8 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
 
     private bool TryActivateAndConfigure(bool preferHardware)
     {
-        foreach (var activate in EnumH264Activates(preferHardware))
+        var activates = EnumH264Activates(preferHardware);
+        foreach (var activate in activates)
         {
             using (activate)
             {
@@ -363,6 +363,8 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
                     _usesGpuSurfacePath = usedGpuSurfacePath;
                     _encoderName = friendly;
                     _pixelFormat = "NV12";
+                    // The loop ends here, so the activations it has not reached are released now.
+                    foreach (var rest in activates.Skip(activates.IndexOf(activate) + 1)) rest.Dispose();
                     return true;
                 }
                 catch
