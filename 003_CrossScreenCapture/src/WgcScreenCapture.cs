@@ -21,8 +21,8 @@ public sealed partial class WgcScreenCapture : IScreenCapture, IAsyncDisposable
 {
     private const int BoundedFramePoolBuffers = 2;
     private readonly System.Threading.Lock _stateLock = new();
-    // Held while a frame is handled and while the device objects are released, so that neither
-    // runs under the other.
+    // Held while a frame is handled and while the device objects are released, so the two never
+    // overlap.
     private readonly System.Threading.Lock _frameLock = new();
     private readonly Queue<long> _recentFrameTimestamps = new();
     private ID3D11Device? _d3dDevice;
