@@ -187,8 +187,7 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
 
     public async Task ReconfigureAsync(H264EncoderConfig newConfig, ID3D11Device d3dDevice, CancellationToken ct = default)
     {
-        // Stop the worker, then reinitialize the MFT.
-        await StopWorkerAsync();
+        // InitializeAsync stops the worker, then reinitializes the MFT.
         await InitializeAsync(newConfig, d3dDevice, ct);
     }
 
