@@ -14,10 +14,10 @@ public sealed class RtpTransportPlaceholder : IMediaTransport
     public bool IsAuthenticated => false;
 
     public Task StartAsync(CancellationToken cancellationToken = default)
-        => throw new NotImplementedException("RTP/SRTP transport is not implemented in Task 00 (scheduled for Task 05/08).");
+        => throw new NotImplementedException("RTP/SRTP transport is not implemented.");
 
     public Task StopAsync(CancellationToken cancellationToken = default)
-        => throw new NotImplementedException("RTP/SRTP transport is not implemented in Task 00 (scheduled for Task 05/08).");
+        => throw new NotImplementedException("RTP/SRTP transport is not implemented.");
 
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;
 }

@@ -9,7 +9,7 @@ using CrossScreen.Transport.Pairing;
 namespace CrossScreen.Transport.Control;
 
 /// <summary>
-/// Task 2 control-plane server: accepts TCP+TLS connections, performs Hello + pairing, then
+/// Control-plane server: accepts TCP+TLS connections, performs Hello + pairing, then
 /// keeps the authenticated session alive while handling Heartbeat frames and optional
 /// <c>StartStream</c> capability negotiation (no real capture/encode in this layer).
 /// </summary>
