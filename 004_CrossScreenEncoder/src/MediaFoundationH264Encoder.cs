@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using System.Threading.Channels;
 using Vortice.Direct3D11;
 using Vortice.MediaFoundation;
+using CrossScreen.Core;
 using CrossScreen.Core.Abstractions;
 using CrossScreen.Core.Media;
 
@@ -14,7 +15,7 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
     private readonly Lock _metricsLock = new();
     private readonly Queue<(long timestampTicks, int bytes)> _recentEncoded = new();
 
-    private H264EncoderConfig _config = new(1920, 1080, 60, 12_000_000, 120, true, true);
+    private H264EncoderConfig _config = new(CrossScreenDefaults.TargetWidth, CrossScreenDefaults.TargetHeight, CrossScreenDefaults.TargetFps, CrossScreenDefaults.InitialBitrateBps, 120, true, true);
     private string _encoderName = "Uninitialized";
     private string _pixelFormat = "NV12";
 
@@ -240,7 +241,7 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
     {
         // The bitrate is limited to 4 to 35 Mbps; the stored config is updated even when no MFT
         // exists, so the next initialization uses it.
-        var clamped = Math.Clamp(newBitrateBps, 4_000_000, 35_000_000);
+        var clamped = Math.Clamp(newBitrateBps, CrossScreenDefaults.MinBitrateBps, CrossScreenDefaults.MaxBitrateBps);
         _config = _config with { BitrateBps = clamped };
         if (_mft is null)
         {
@@ -452,7 +453,7 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
     {
         // With 60 fps this is 166,666 ticks of 100 ns; the Max guard keeps a fps of 0 from
         // dividing by zero.
-        long frameDuration100Ns = 10_000_000L / Math.Max(1, _config.TargetFps);
+        long frameDuration100Ns = TimeSpan.TicksPerSecond / Math.Max(1, _config.TargetFps);
         try
         {
             if (_isAsyncMft && _eventGenerator is not null)

@@ -2,6 +2,7 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Text.Json;
+using CrossScreen.Core;
 using CrossScreen.Core.Protocol;
 using CrossScreen.Transport.Identity;
 using CrossScreen.Transport.Pairing;
@@ -155,7 +156,7 @@ public sealed partial class ControlServer : IAsyncDisposable
     /// <summary>
     /// Asks the Android receiver to open its media UDP ports and prepare for H.264 RTP on those ports.
     /// </summary>
-    public async Task<bool> SendStreamConfigAndStartAsync(int width, int height, int fps, int bitrateBps, uint ssrc, int mediaRtpPort = 39003, int feedbackRtcpPort = 39004, CancellationToken ct = default)
+    public async Task<bool> SendStreamConfigAndStartAsync(int width, int height, int fps, int bitrateBps, uint ssrc, int mediaRtpPort = CrossScreenDefaults.MediaRtpUdpPort, int feedbackRtcpPort = CrossScreenDefaults.FeedbackRtcpUdpPort, CancellationToken ct = default)
     {
         ControlFrameStream? frames;
         AuthenticatedSessionInfo? session;
@@ -180,9 +181,9 @@ public sealed partial class ControlServer : IAsyncDisposable
                 height,
                 fps,
                 bitrateBps,
-                mtu = 1200,
-                payloadType = 96,
-                timestampClockHz = 90000,
+                mtu = CrossScreenDefaults.ConservativeMtuBytes,
+                payloadType = ProtocolConstants.DefaultH264PayloadType,
+                timestampClockHz = ProtocolConstants.H264ClockRateHz,
                 ssrc,
                 mediaRtpPort,
                 feedbackRtcpPort

@@ -1,4 +1,5 @@
 using System;
+using CrossScreen.Core;
 
 namespace CrossScreen.Transport.Media;
 
@@ -9,7 +10,7 @@ public sealed class AdaptiveBitrateController
     public int CurrentBitrateBps { get; private set; }
     public int CleanIntervals { get; private set; }
 
-    public AdaptiveBitrateController(int initialBitrateBps = 12_000_000, int minBitrateBps = 4_000_000, int maxBitrateBps = 20_000_000)
+    public AdaptiveBitrateController(int initialBitrateBps = CrossScreenDefaults.InitialBitrateBps, int minBitrateBps = CrossScreenDefaults.MinBitrateBps, int maxBitrateBps = 20_000_000)
     {
         // The minimum is at least 1 Mbps and the maximum is never below it, so the Math.Clamp
         // below cannot throw.

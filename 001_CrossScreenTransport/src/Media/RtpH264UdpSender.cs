@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
+using CrossScreen.Core;
 using CrossScreen.Core.Abstractions;
 using CrossScreen.Core.Protocol;
 
@@ -36,15 +37,15 @@ public sealed class RtpH264UdpSender : IAsyncDisposable
 
     public RtpH264UdpSender(
         IMediaPacketProtector? protector = null,
-        int maxRtpPayloadBytes = 1150,
-        byte payloadType = 96,
+        int maxRtpPayloadBytes = ProtocolConstants.ConservativeMaxRtpPayloadBytes,
+        byte payloadType = ProtocolConstants.DefaultH264PayloadType,
         ITransportLog? log = null)
     {
         _protector = protector ?? new DevUnencryptedMediaProtector();
         // Payload size is held to 256..1150 bytes, so a value like 1400 becomes 1150 and 100
         // becomes 256; every RTP datagram is this payload plus the 12-byte header and whatever the
         // protector adds.
-        _maxRtpPayloadBytes = Math.Clamp(maxRtpPayloadBytes, 256, 1150);
+        _maxRtpPayloadBytes = Math.Clamp(maxRtpPayloadBytes, 256, ProtocolConstants.ConservativeMaxRtpPayloadBytes);
         _payloadType = payloadType;
         _log = log ?? NullTransportLog.Instance;
     }
@@ -75,7 +76,7 @@ public sealed class RtpH264UdpSender : IAsyncDisposable
     /// <param name="remoteRtpPort">Receiver RTP port.</param>
     /// <param name="localRtcpPort">Local port to bind for incoming RTCP/PLI.</param>
     /// <param name="ssrc">SSRC for this stream; a random non-zero value when omitted.</param>
-    public void Start(IPAddress remoteAddress, int remoteRtpPort = 39003, int localRtcpPort = 39004, uint? ssrc = null)
+    public void Start(IPAddress remoteAddress, int remoteRtpPort = CrossScreenDefaults.MediaRtpUdpPort, int localRtcpPort = CrossScreenDefaults.FeedbackRtcpUdpPort, uint? ssrc = null)
     {
         if (IsRunning)
         {
@@ -150,7 +151,7 @@ public sealed class RtpH264UdpSender : IAsyncDisposable
         }
 
         // 90 kHz video clock derived from the 100 ns capture timestamp; sample timestamps mod 2^32.
-        var rtpTimestamp = (uint)(accessUnit.Timestamp100Ns * 90_000L / 10_000_000L);
+        var rtpTimestamp = (uint)(accessUnit.Timestamp100Ns * ProtocolConstants.H264ClockRateHz / TimeSpan.TicksPerSecond);
         for (var i = 0; i < accessUnit.NalUnits.Count; i++)
         {
             var nal = accessUnit.NalUnits[i];
@@ -177,9 +178,9 @@ public sealed class RtpH264UdpSender : IAsyncDisposable
             foreach (var packet in packets)
             {
                 // Fixed 12-byte RTP header (no CSRCs or extensions) followed by the payload.
-                var raw = new byte[12 + packet.Payload.Length];
+                var raw = new byte[ProtocolConstants.RtpFixedHeaderBytes + packet.Payload.Length];
                 packet.Header.WriteTo(raw);
-                packet.Payload.CopyTo(raw, 12);
+                packet.Payload.CopyTo(raw, ProtocolConstants.RtpFixedHeaderBytes);
                 var protectedDatagram = _protector.ProtectRtp(raw);
                 try
                 {
@@ -278,7 +279,7 @@ public sealed class RtpH264UdpSender : IAsyncDisposable
         var rc = data[0] & 0x1F;
         var packetType = data[1];
         // Version 2, packet type 201 (Receiver Report) and at least one report block are required.
-        if (version != 2 || packetType != 201 || rc < 1)
+        if (version != ProtocolConstants.RtpVersion || packetType != ProtocolConstants.RtcpReceiverReportPt || rc < 1)
         {
             return false;
         }

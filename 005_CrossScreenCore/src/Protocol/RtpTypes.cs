@@ -23,14 +23,14 @@ public readonly record struct RtpHeader(
     /// </summary>
     public byte[] Serialize()
     {
-        var buf = new byte[12];
+        var buf = new byte[ProtocolConstants.RtpFixedHeaderBytes];
         WriteTo(buf);
         return buf;
     }
 
     public void WriteTo(Span<byte> destination)
     {
-        if (destination.Length < 12)
+        if (destination.Length < ProtocolConstants.RtpFixedHeaderBytes)
             throw new ArgumentException("Destination too small for RTP header.", nameof(destination));
 
         // Each field is masked to its bit width, so out-of-range values are truncated silently: a
@@ -48,13 +48,13 @@ public readonly record struct RtpHeader(
     /// </summary>
     public static bool TryParse(ReadOnlySpan<byte> packet, out RtpHeader header, out int payloadOffset)
     {
-        header = default!;
+        header = default;
         payloadOffset = 0;
-        if (packet.Length < 12) return false;
+        if (packet.Length < ProtocolConstants.RtpFixedHeaderBytes) return false;
         byte b0 = packet[0];
         byte version = (byte)((b0 >> 6) & 0x03);
         // Only version 2 is accepted; other versions are rejected before the rest is decoded.
-        if (version != 2) return false;
+        if (version != ProtocolConstants.RtpVersion) return false;
         bool padding = (b0 & 0x20) != 0;
         bool extension = (b0 & 0x10) != 0;
         byte csrcCount = (byte)(b0 & 0x0F);
@@ -65,7 +65,7 @@ public readonly record struct RtpHeader(
         uint ts = BinaryPrimitives.ReadUInt32BigEndian(packet.Slice(4, 4));
         uint ssrc = BinaryPrimitives.ReadUInt32BigEndian(packet.Slice(8, 4));
         // With the maximum 15 CSRCs the header needs 12 + 60 = 72 bytes, checked next.
-        int hdrLen = 12 + csrcCount * 4;
+        int hdrLen = ProtocolConstants.RtpFixedHeaderBytes + csrcCount * 4;
         if (packet.Length < hdrLen) return false;
         header = new RtpHeader(version, padding, extension, csrcCount, marker, pt, seq, ts, ssrc);
         payloadOffset = hdrLen;
