@@ -350,8 +350,8 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
                     ConfigureLowLatencyCodecApi(mft);
                     // Begin-streaming and start-of-stream are sent before the worker starts so the
                     // first ProcessInput is accepted.
-                    mft.ProcessMessage(TMessageType.MessageNotifyBeginStreaming, unchecked(0));
-                    mft.ProcessMessage(TMessageType.MessageNotifyStartOfStream, unchecked(0));
+                    mft.ProcessMessage(TMessageType.MessageNotifyBeginStreaming, 0);
+                    mft.ProcessMessage(TMessageType.MessageNotifyStartOfStream, 0);
 
                     _mft = mft;
                     _dxgiManager = manager;
@@ -389,7 +389,7 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
         // These values must match the input type below and the color converter output, or decoders
         // will show wrong colors.
         outType.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)_config.ClampedBitrateBps);
-        outType.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)2 /* Progressive */);
+        outType.Set(MediaTypeAttributeKeys.InterlaceMode, 2u /* Progressive */);
         outType.Set(MediaTypeAttributeKeys.FrameSize, PackUInt64((uint)_config.Width, (uint)_config.Height));
         outType.Set(MediaTypeAttributeKeys.FrameRate, PackUInt64((uint)_config.TargetFps, 1));
         outType.Set(MediaTypeAttributeKeys.PixelAspectRatio, PackUInt64(1, 1));
@@ -409,7 +409,7 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
             fallbackOut.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
             fallbackOut.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.H264);
             fallbackOut.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)_config.ClampedBitrateBps);
-            fallbackOut.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)2 /* Progressive */);
+            fallbackOut.Set(MediaTypeAttributeKeys.InterlaceMode, 2u /* Progressive */);
             fallbackOut.Set(MediaTypeAttributeKeys.FrameSize, PackUInt64((uint)_config.Width, (uint)_config.Height));
             fallbackOut.Set(MediaTypeAttributeKeys.FrameRate, PackUInt64((uint)_config.TargetFps, 1));
             fallbackOut.Set(MediaTypeAttributeKeys.PixelAspectRatio, PackUInt64(1, 1));
@@ -424,7 +424,7 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
         using var inType = MediaFactory.MFCreateMediaType();
         inType.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
         inType.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.NV12);
-        inType.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)2 /* Progressive */);
+        inType.Set(MediaTypeAttributeKeys.InterlaceMode, 2u /* Progressive */);
         inType.Set(MediaTypeAttributeKeys.FrameSize, PackUInt64((uint)_config.Width, (uint)_config.Height));
         inType.Set(MediaTypeAttributeKeys.FrameRate, PackUInt64((uint)_config.TargetFps, 1));
         inType.Set(MediaTypeAttributeKeys.PixelAspectRatio, PackUInt64(1, 1));
@@ -792,7 +792,7 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
         {
             // End-of-stream and drain are best effort, because the MFT may already be in a state
             // where it rejects them.
-            _mft?.ProcessMessage(TMessageType.MessageNotifyEndOfStream, unchecked(0));
+            _mft?.ProcessMessage(TMessageType.MessageNotifyEndOfStream, 0);
         }
         catch
         {
@@ -801,7 +801,7 @@ public sealed partial class MediaFoundationH264Encoder : IAsyncDisposable
 
         try
         {
-            _mft?.ProcessMessage(TMessageType.MessageCommandDrain, unchecked(0));
+            _mft?.ProcessMessage(TMessageType.MessageCommandDrain, 0);
         }
         catch
         {
