@@ -365,7 +365,7 @@ public sealed partial class WgcScreenCapture : IScreenCapture, IAsyncDisposable
         try
         {
             int previewStride = readWidth * 4; // BGRA32
-            byte[] rgb = new byte[previewStride * readHeight];
+            byte[] pixels = new byte[previewStride * readHeight];
 
             for (int row = 0; row < readHeight; row++)
             {
@@ -373,14 +373,14 @@ public sealed partial class WgcScreenCapture : IScreenCapture, IAsyncDisposable
                 // copied one at a time into a tightly packed buffer.
                 nint srcRow = mapped.DataPointer + (row * (int)mapped.RowPitch);
                 int dstOffset = row * previewStride;
-                Marshal.Copy(srcRow, rgb, dstOffset, previewStride);
+                Marshal.Copy(srcRow, pixels, dstOffset, previewStride);
             }
 
             PreviewFrameArrived?.Invoke(new PreviewFrameBgra32(
                 Width: readWidth,
                 Height: readHeight,
                 Stride: previewStride,
-                Pixels: rgb,
+                Pixels: pixels,
                 Metadata: metadata));
         }
         finally
